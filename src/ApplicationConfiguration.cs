@@ -1,6 +1,6 @@
 /// <summary>
-/// Turns on visual styles, default GDI text rendering and system-aware DPI scaling; call before any
-/// window is created.
+/// Turns on visual styles and default GDI text rendering; call before any window is created. net48
+/// has no SetHighDpiMode, so DPI scaling is left to the system.
 /// </summary>
 internal static class ApplicationConfiguration
 {
@@ -8,6 +8,5 @@ internal static class ApplicationConfiguration
     {
         System.Windows.Forms.Application.EnableVisualStyles();
         System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
-        System.Windows.Forms.Application.SetHighDpiMode(System.Windows.Forms.HighDpiMode.SystemAware);
     }
 }

@@ -44,10 +44,10 @@ public static class SrtParser
         if (time[2] != ':' || time[5] != ':' || time[8] != '.' && time[8] != ',') return -1;
         try
         {
-            int h = int.Parse(time.AsSpan(0, 2), NumberStyles.Integer, CultureInfo.InvariantCulture);
-            int m = int.Parse(time.AsSpan(3, 2), NumberStyles.Integer, CultureInfo.InvariantCulture);
-            int s = int.Parse(time.AsSpan(6, 2), NumberStyles.Integer, CultureInfo.InvariantCulture);
-            int ms = int.Parse(time.AsSpan(9, 3), NumberStyles.Integer, CultureInfo.InvariantCulture);
+            int h = int.Parse(time.Substring(0, 2), NumberStyles.Integer, CultureInfo.InvariantCulture);
+            int m = int.Parse(time.Substring(3, 2), NumberStyles.Integer, CultureInfo.InvariantCulture);
+            int s = int.Parse(time.Substring(6, 2), NumberStyles.Integer, CultureInfo.InvariantCulture);
+            int ms = int.Parse(time.Substring(9, 3), NumberStyles.Integer, CultureInfo.InvariantCulture);
             return h * 3600 + m * 60 + s + ms / 1000.0;
         }
         catch
@@ -199,7 +199,7 @@ public static class SrtParser
         {
             string[] split = value.Split('.');
             int ms = int.Parse(split[0], CultureInfo.InvariantCulture);
-            int milli = int.Parse(split[1].PadRight(3, '0').AsSpan(0, 3), CultureInfo.InvariantCulture);
+            int milli = int.Parse(split[1].PadRight(3, '0').Substring(0, 3), CultureInfo.InvariantCulture);
             return ms + milli / 1000.0;
         }
         return double.Parse(value, CultureInfo.InvariantCulture);
