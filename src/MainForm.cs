@@ -141,6 +141,8 @@ public sealed class MainForm : Form
             BarLabel("Volume"), _volumeSlider, BarLabel("Speed"), _speedSlider,
             BarLabel("Zoom"), _zoomSlider, BarLabel("Subs offset (s)"), _offsetBox
         });
+        foreach (var button in new[] { previous, _playButton, next })
+            button.BackColor = Color.Gainsboro;
         bar.Controls.Add(flow);
         return bar;
     }
