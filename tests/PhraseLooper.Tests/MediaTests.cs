@@ -40,6 +40,7 @@ public class MediaTests
     [Fact]
     public void SettingsAndBookmarksAreSavedAndLoadedBack()
     {
+        TestFiles.NewFolder();
         var state = new AppState { VolumePercent = 35, PlaybackSpeed = 0.75, ZoomLevel = 3.5, SubtitlePanelEnabled = false, SubsOffsetSeconds = -0.5 };
         MainForm.BookmarksFor(state, "/videos/a.mp4").Add(new BookmarkEntry { TimeSeconds = 12.5, Note = "hello" });
         AppStateStore.Save(state);
