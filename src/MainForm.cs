@@ -115,7 +115,7 @@ public sealed class MainForm : Form
         file.DropDownItems.Add(_showSubtitlesItem);
         file.DropDownItems.Add("Exit", null, (_, _) => Close());
         var bookmarks = new ToolStripMenuItem("Bookmarks");
-        bookmarks.DropDownItems.Add(new ToolStripMenuItem("Add Bookmark", null, (_, _) => AddBookmark(), Keys.Control | Keys.B));
+        bookmarks.DropDownItems.Add(new ToolStripMenuItem("Add Bookmark", null, (_, _) => AddBookmark()) { ShortcutKeys = Keys.Control | Keys.B });
         bookmarks.DropDownItems.Add("Bookmarks...", null, (_, _) => ShowBookmarks());
         var license = new ToolStripMenuItem("Licence");
         license.DropDownItems.Add("Activate...", null, async (_, _) => await ActivateFromDialogAsync());
