@@ -29,9 +29,10 @@ namespace PhraseLooper
             {
                 int num3 = FindDigit(text, num);
                 int num4 = FindDigit(text2, num2);
-                // Digit runs must begin at the same index in both names, so "a10" against "ab2"
-                // falls back to a text comparison of everything from the current positions.
-                if (num3 < 0 || num4 < 0 || num3 != num4)
+                // Digit runs must begin at the same distance from the current positions in both
+                // names, so "a10" against "ab2" falls back to a text comparison of everything from
+                // the current positions, while "a01_b2" against "a1_b10" goes on to compare 2 and 10.
+                if (num3 < 0 || num4 < 0 || num3 - num != num4 - num2)
                 {
                     // The length is the longer remainder, and string.Compare stops at the end of
                     // the shorter string, so a name that is a prefix of the other sorts first.

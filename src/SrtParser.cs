@@ -166,25 +166,33 @@ public static class SrtParser
 
     /// <summary>
     /// Accepts mm:ss.ttt (two parts) or hh:mm:ss.ttt (three or more, only the first three used);
-    /// for example "01:02.500" gives 62.5. Fewer than two parts gives -1, but a non-numeric hour or
-    /// minute makes int.Parse throw.
+    /// for example "01:02.500" gives 62.5. Anything after the first space, such as the cue settings
+    /// in "01:02.500 align:start", is ignored. Fewer than two parts, or a part that is not a
+    /// number, gives -1, which the callers treat as a rejected cue.
     /// </summary>
     private static double ParseVttTime(string time)
     {
-        string[] parts = time.Trim().Split(':');
+        string[] parts = time.Trim().Split(' ', '\t')[0].Split(':');
         if (parts.Length < 2) return -1;
         int h = 0, m, s;
         double seconds;
-        if (parts.Length == 2)
+        try
         {
-            m = int.Parse(parts[0], CultureInfo.InvariantCulture);
-            seconds = ParseSeconds(parts[1]);
+            if (parts.Length == 2)
+            {
+                m = int.Parse(parts[0], CultureInfo.InvariantCulture);
+                seconds = ParseSeconds(parts[1]);
+            }
+            else
+            {
+                h = int.Parse(parts[0], CultureInfo.InvariantCulture);
+                m = int.Parse(parts[1], CultureInfo.InvariantCulture);
+                seconds = ParseSeconds(parts[2]);
+            }
         }
-        else
+        catch
         {
-            h = int.Parse(parts[0], CultureInfo.InvariantCulture);
-            m = int.Parse(parts[1], CultureInfo.InvariantCulture);
-            seconds = ParseSeconds(parts[2]);
+            return -1;
         }
         return h * 3600 + m * 60 + seconds;
     }

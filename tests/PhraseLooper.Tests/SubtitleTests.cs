@@ -39,9 +39,11 @@ public class SubtitleTests
             "WEBVTT", "",
             "intro", "01:02.5 --> 01:04.000", "short form", "",
             "00:00:10.000 --> 00:00:09.000", "ends before it starts", "",
+            "0x:11.000 --> 00:12.000", "not a number", "",
+            "00:13.000 --> 00:14.500 align:start line:0", "cue settings", "",
             "01:00:00.000 --> 01:00:01.12345", "long form"));
 
-        Assert.Equal(new[] { (62.5, 64.0, "short form"), (3600.0, 3601.123, "long form") },
+        Assert.Equal(new[] { (62.5, 64.0, "short form"), (13.0, 14.5, "cue settings"), (3600.0, 3601.123, "long form") },
             SrtParser.Parse(path).Select(c => (c.Start, Math.Round(c.End, 3), c.Text)));
     }
 }
