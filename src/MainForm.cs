@@ -292,7 +292,7 @@ public sealed class MainForm : Form
     {
         var files = Directory.GetFiles(Path.GetDirectoryName(Path.GetFullPath(path))!)
             .Where(f => MediaExtensions.Contains(Path.GetExtension(f).ToLowerInvariant()))
-            .OrderBy(f => f, DecompNaturalFileNameComparer.Instance)
+            .OrderBy(f => f, NaturalFileNameComparer.Instance)
             .ToList();
         int current = files.IndexOf(Path.GetFullPath(path));
         int index = current + step;

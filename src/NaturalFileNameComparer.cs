@@ -11,67 +11,67 @@ using System.IO;
 
 namespace PhraseLooper
 {
-    internal sealed class DecompNaturalFileNameComparer : IComparer<string>
+    internal sealed class NaturalFileNameComparer : IComparer<string>
     {
-        public static readonly DecompNaturalFileNameComparer Instance = new();
+        public static readonly NaturalFileNameComparer Instance = new();
 
-        private DecompNaturalFileNameComparer()
+        private NaturalFileNameComparer()
         {
         }
 
         public int Compare(string? x, string? y)
         {
-            string text = x == null ? "" : Path.GetFileNameWithoutExtension(x);
-            string text2 = y == null ? "" : Path.GetFileNameWithoutExtension(y);
-            int num = 0;
-            int num2 = 0;
+            string nameX = x == null ? "" : Path.GetFileNameWithoutExtension(x);
+            string nameY = y == null ? "" : Path.GetFileNameWithoutExtension(y);
+            int positionX = 0;
+            int positionY = 0;
             while (true)
             {
-                int num3 = FindDigit(text, num);
-                int num4 = FindDigit(text2, num2);
+                int digitsX = FindDigit(nameX, positionX);
+                int digitsY = FindDigit(nameY, positionY);
                 // Digit runs must begin at the same distance from the current positions in both
                 // names, so "a10" against "ab2" falls back to a text comparison of everything from
                 // the current positions, while "a01_b2" against "a1_b10" goes on to compare 2 and 10.
-                if (num3 < 0 || num4 < 0 || num3 - num != num4 - num2)
+                if (digitsX < 0 || digitsY < 0 || digitsX - positionX != digitsY - positionY)
                 {
                     // The length is the longer remainder, and string.Compare stops at the end of
                     // the shorter string, so a name that is a prefix of the other sorts first.
-                    return string.Compare(text, num, text2, num2, Math.Max(text.Length - num, text2.Length - num2), StringComparison.CurrentCultureIgnoreCase);
+                    return string.Compare(nameX, positionX, nameY, positionY, Math.Max(nameX.Length - positionX, nameY.Length - positionY), StringComparison.CurrentCultureIgnoreCase);
                 }
-                int num5 = 0;
-                if (num3 > num)
+                int textOrder = 0;
+                if (digitsX > positionX)
                 {
-                    num5 = string.Compare(text, num, text2, num2, num3 - num, StringComparison.CurrentCultureIgnoreCase);
+                    textOrder = string.Compare(nameX, positionX, nameY, positionY, digitsX - positionX, StringComparison.CurrentCultureIgnoreCase);
                 }
-                if (num5 != 0)
+                if (textOrder != 0)
                 {
-                    return num5;
+                    return textOrder;
                 }
-                int num6 = FindNonDigit(text, num3 + 1);
-                int num7 = FindNonDigit(text2, num4 + 1);
-                if (num6 < 0)
+                int digitsEndX = FindNonDigit(nameX, digitsX + 1);
+                int digitsEndY = FindNonDigit(nameY, digitsY + 1);
+                if (digitsEndX < 0)
                 {
-                    num6 = text.Length;
+                    digitsEndX = nameX.Length;
                 }
-                if (num7 < 0)
+                if (digitsEndY < 0)
                 {
-                    num7 = text2.Length;
+                    digitsEndY = nameY.Length;
                 }
                 // A run too long to fit in a long fails to parse, and the names are then compared
                 // as text from the start of the digit runs.
-                if (!long.TryParse(text.Substring(num3, num6 - num3), out var result) || !long.TryParse(text2.Substring(num4, num7 - num4), out var result2))
+                if (!long.TryParse(nameX.Substring(digitsX, digitsEndX - digitsX), out var valueX) || !long.TryParse(nameY.Substring(digitsY, digitsEndY - digitsY), out var valueY))
                 {
-                    return string.Compare(text, num3, text2, num4, Math.Max(text.Length - num3, text2.Length - num4), StringComparison.CurrentCultureIgnoreCase);
+                    return string.Compare(nameX, digitsX, nameY, digitsY, Math.Max(nameX.Length - digitsX, nameY.Length - digitsY), StringComparison.CurrentCultureIgnoreCase);
                 }
                 // "007" and "7" compare equal here and the loop moves past both runs, so leading
                 // zeros do not change the order.
-                int num8 = result.CompareTo(result2);
-                if (num8 != 0)
+                int valueOrder = valueX.CompareTo(valueY);
+                if (valueOrder != 0)
                 {
-                    return num8;
+                    return valueOrder;
                 }
-                num = num6;
-                num2 = num7;
+                positionX = digitsEndX;
+                positionY = digitsEndY;
             }
         }
 

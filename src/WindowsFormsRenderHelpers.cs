@@ -30,24 +30,24 @@ namespace PhraseLooper
         {
             // The gradient brush cannot be built from an empty rectangle, so a collapsed panel
             // paints nothing.
-            if (base.ClientRectangle.Width <= 0 || base.ClientRectangle.Height <= 0)
+            if (ClientRectangle.Width <= 0 || ClientRectangle.Height <= 0)
             {
                 return;
             }
-            using LinearGradientBrush brush = new LinearGradientBrush(base.ClientRectangle, StartColor, EndColor, GradientAngle);
-            e.Graphics.FillRectangle(brush, base.ClientRectangle);
+            using LinearGradientBrush brush = new LinearGradientBrush(ClientRectangle, StartColor, EndColor, GradientAngle);
+            e.Graphics.FillRectangle(brush, ClientRectangle);
             // A line is drawn only when its colour has nonzero alpha, so the Transparent defaults
             // draw no border.
             if (BorderTopColor.A > 0)
             {
                 using Pen pen = new Pen(BorderTopColor, 1f);
-                e.Graphics.DrawLine(pen, 0, 0, base.Width, 0);
+                e.Graphics.DrawLine(pen, 0, 0, Width, 0);
             }
             if (BorderBottomColor.A > 0)
             {
-                using Pen pen2 = new Pen(BorderBottomColor, 1f);
+                using Pen bottomPen = new Pen(BorderBottomColor, 1f);
                 // Height - 1 keeps the bottom line inside the client area.
-                e.Graphics.DrawLine(pen2, 0, base.Height - 1, base.Width, base.Height - 1);
+                e.Graphics.DrawLine(bottomPen, 0, Height - 1, Width, Height - 1);
             }
         }
     }
@@ -112,10 +112,10 @@ namespace PhraseLooper
             {
                 // With range 0–100, setting 150 stores 100, and setting 100 again afterwards
                 // raises no event.
-                int num = Math.Clamp(value, _minimum, _maximum);
-                if (_value != num)
+                int clamped = Math.Clamp(value, _minimum, _maximum);
+                if (_value != clamped)
                 {
-                    _value = num;
+                    _value = clamped;
                     Invalidate();
                     this.ValueChanged?.Invoke(this, EventArgs.Empty);
                 }
@@ -129,7 +129,7 @@ namespace PhraseLooper
             SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer | ControlStyles.UserPaint | ControlStyles.SupportsTransparentBackColor, value: true);
             BackColor = Color.Transparent;
             ForeColor = Color.FromArgb(89, 181, 255);
-            base.Height = 26;
+            Height = 26;
             Cursor = Cursors.Hand;
         }
 
@@ -139,45 +139,44 @@ namespace PhraseLooper
             e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
             // The track is inset 10 pixels on each side and is 6 pixels tall, centred vertically.
             // SetValueFromX uses the same inset, so a click lands at the drawn position.
-            int num = 10;
-            int num2 = 6;
-            int num3 = (base.Height - num2) / 2;
-            int num4 = num;
+            int inset = 10;
+            int trackHeight = 6;
+            int trackTop = (Height - trackHeight) / 2;
             // Both bounds are kept at least one pixel apart, so a very narrow control still yields
             // a valid rectangle.
-            int num5 = Math.Max(num4 + 1, base.Width - num);
-            int num6 = Math.Max(1, num5 - num4);
-            using (GraphicsPath path = CreateRoundRect(new Rectangle(num4, num3, num6, num2), (float)num2 / 2f))
+            int trackRight = Math.Max(inset + 1, Width - inset);
+            int trackWidth = Math.Max(1, trackRight - inset);
+            using (GraphicsPath trackPath = CreateRoundRect(new Rectangle(inset, trackTop, trackWidth, trackHeight), trackHeight / 2f))
             {
-                using SolidBrush brush2 = new SolidBrush(Color.FromArgb(76, 95, 124));
-                e.Graphics.FillPath(brush2, path);
+                using SolidBrush trackBrush = new SolidBrush(Color.FromArgb(76, 95, 124));
+                e.Graphics.FillPath(trackBrush, trackPath);
             }
             // For example, with range 0–100, a value of 25 and a width of 200, the track is 180
             // wide, the fill is 45 and the thumb centre is at x = 55.
-            float num7 = ((_maximum == _minimum) ? 0f : ((float)(_value - _minimum) / (float)(_maximum - _minimum)));
+            float fraction = _maximum == _minimum ? 0f : (float)(_value - _minimum) / (_maximum - _minimum);
             // The fill is at least one pixel, so a sliver shows even at Minimum, and it never
             // exceeds the track width.
-            int num8 = Math.Max(1, (int)Math.Round((float)num6 * num7));
-            Rectangle rect = new Rectangle(num4, num3, Math.Min(num6, num8), num2);
-            using (GraphicsPath path2 = CreateRoundRect(rect, (float)num2 / 2f))
+            int fillWidth = Math.Max(1, (int)Math.Round(trackWidth * fraction));
+            Rectangle fillRect = new Rectangle(inset, trackTop, Math.Min(trackWidth, fillWidth), trackHeight);
+            using (GraphicsPath fillPath = CreateRoundRect(fillRect, trackHeight / 2f))
             {
-                using LinearGradientBrush brush = new LinearGradientBrush(rect, Color.FromArgb(86, 178, 255), Color.FromArgb(54, 145, 236), 0f);
-                e.Graphics.FillPath(brush, path2);
+                using LinearGradientBrush fillBrush = new LinearGradientBrush(fillRect, Color.FromArgb(86, 178, 255), Color.FromArgb(54, 145, 236), 0f);
+                e.Graphics.FillPath(fillBrush, fillPath);
             }
-            int num9 = num4 + Math.Min(num6, num8);
+            int thumbCenter = inset + Math.Min(trackWidth, fillWidth);
             // The thumb is 14 pixels across, 15 when hovered and 16 when dragged. Its halo extends
             // 4 pixels further on each side and is more opaque during a drag.
-            int num10 = (_dragging ? 16 : (_hovering ? 15 : 14));
-            Rectangle rectangle = new Rectangle(num9 - num10 / 2, (base.Height - num10) / 2, num10, num10);
-            Rectangle rect2 = Rectangle.Inflate(rectangle, 4, 4);
-            using (SolidBrush brush3 = new SolidBrush(Color.FromArgb(_dragging ? 72 : 44, 108, 192, 255)))
+            int thumbSize = _dragging ? 16 : (_hovering ? 15 : 14);
+            Rectangle thumbRect = new Rectangle(thumbCenter - thumbSize / 2, (Height - thumbSize) / 2, thumbSize, thumbSize);
+            Rectangle haloRect = Rectangle.Inflate(thumbRect, 4, 4);
+            using (SolidBrush haloBrush = new SolidBrush(Color.FromArgb(_dragging ? 72 : 44, 108, 192, 255)))
             {
-                e.Graphics.FillEllipse(brush3, rect2);
+                e.Graphics.FillEllipse(haloBrush, haloRect);
             }
-            using LinearGradientBrush brush4 = new LinearGradientBrush(rectangle, Color.FromArgb(95, 188, 255), Color.FromArgb(52, 142, 234), 90f);
+            using LinearGradientBrush thumbBrush = new LinearGradientBrush(thumbRect, Color.FromArgb(95, 188, 255), Color.FromArgb(52, 142, 234), 90f);
             using Pen pen = new Pen(Color.FromArgb(220, 238, 255), 1f);
-            e.Graphics.FillEllipse(brush4, rectangle);
-            e.Graphics.DrawEllipse(pen, rectangle);
+            e.Graphics.FillEllipse(thumbBrush, thumbRect);
+            e.Graphics.DrawEllipse(pen, thumbRect);
         }
 
         protected override void OnMouseDown(MouseEventArgs e)
@@ -230,33 +229,32 @@ namespace PhraseLooper
 
         private void SetValueFromX(int x)
         {
-            int num = 10;
-            int num2 = num;
-            int num3 = Math.Max(num2 + 1, base.Width - num);
+            int inset = 10;
+            int trackRight = Math.Max(inset + 1, Width - inset);
             // The click position is clamped to the track, so clicks left of it give Minimum and
             // clicks right of it give Maximum. For example, with a width of 200 and x = 100, the
             // fraction is (100 - 10) / 180 = 0.5, giving 50 on a 0–100 range.
-            float num4 = (float)(Math.Clamp(x, num2, num3) - num2) / (float)(num3 - num2);
-            Value = (int)Math.Round((float)_minimum + num4 * (float)(_maximum - _minimum), MidpointRounding.AwayFromZero);
+            float fraction = (float)(Math.Clamp(x, inset, trackRight) - inset) / (trackRight - inset);
+            Value = (int)Math.Round(_minimum + fraction * (_maximum - _minimum), MidpointRounding.AwayFromZero);
         }
 
         private static GraphicsPath CreateRoundRect(Rectangle rect, float radius)
         {
-            GraphicsPath graphicsPath = new GraphicsPath();
+            GraphicsPath path = new GraphicsPath();
             // An empty rectangle yields an empty path, which fills nothing.
             if (rect.Width <= 0 || rect.Height <= 0)
             {
-                return graphicsPath;
+                return path;
             }
-            // num is the corner diameter: twice the radius, capped at the shorter side and at
+            // diameter is the corner diameter: twice the radius, capped at the shorter side and at
             // least 1. The 6-pixel track with radius 3 gets fully rounded ends.
-            float num = Math.Max(1f, Math.Min(radius * 2f, Math.Min(rect.Width, rect.Height)));
-            graphicsPath.AddArc(rect.X, rect.Y, num, num, 180f, 90f);
-            graphicsPath.AddArc(rect.Right - num, rect.Y, num, num, 270f, 90f);
-            graphicsPath.AddArc(rect.Right - num, rect.Bottom - num, num, num, 0f, 90f);
-            graphicsPath.AddArc(rect.X, rect.Bottom - num, num, num, 90f, 90f);
-            graphicsPath.CloseFigure();
-            return graphicsPath;
+            float diameter = Math.Max(1f, Math.Min(radius * 2f, Math.Min(rect.Width, rect.Height)));
+            path.AddArc(rect.X, rect.Y, diameter, diameter, 180f, 90f);
+            path.AddArc(rect.Right - diameter, rect.Y, diameter, diameter, 270f, 90f);
+            path.AddArc(rect.Right - diameter, rect.Bottom - diameter, diameter, diameter, 0f, 90f);
+            path.AddArc(rect.X, rect.Bottom - diameter, diameter, diameter, 90f, 90f);
+            path.CloseFigure();
+            return path;
         }
     }
 }
