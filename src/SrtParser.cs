@@ -59,7 +59,7 @@ public static class SrtParser
     private static List<Entry> ParseSrt(string path)
     {
         var result = new List<Entry>();
-        using var sr = new System.IO.StreamReader(path, detectEncodingFromByteOrderMarks: true);
+        using var sr = new StreamReader(path, detectEncodingFromByteOrderMarks: true);
         var block = new List<string>();
 
         // Turns the gathered block into an entry if it has a valid timing line, then always
@@ -110,7 +110,7 @@ public static class SrtParser
     private static List<Entry> ParseVtt(string path)
     {
         var result = new List<Entry>();
-        using var sr = new System.IO.StreamReader(path, detectEncodingFromByteOrderMarks: true);
+        using var sr = new StreamReader(path, detectEncodingFromByteOrderMarks: true);
         var block = new List<string>();
 
         void FlushBlock()
@@ -174,7 +174,7 @@ public static class SrtParser
     {
         string[] parts = time.Trim().Split(' ', '\t')[0].Split(':');
         if (parts.Length < 2) return -1;
-        int h = 0, m, s;
+        int h = 0, m;
         double seconds;
         try
         {
@@ -206,9 +206,9 @@ public static class SrtParser
         if (value.Contains('.'))
         {
             string[] split = value.Split('.');
-            int ms = int.Parse(split[0], CultureInfo.InvariantCulture);
-            int milli = int.Parse(split[1].PadRight(3, '0').Substring(0, 3), CultureInfo.InvariantCulture);
-            return ms + milli / 1000.0;
+            int wholeSeconds = int.Parse(split[0], CultureInfo.InvariantCulture);
+            int milliseconds = int.Parse(split[1].PadRight(3, '0').Substring(0, 3), CultureInfo.InvariantCulture);
+            return wholeSeconds + milliseconds / 1000.0;
         }
         return double.Parse(value, CultureInfo.InvariantCulture);
     }
