@@ -285,7 +285,7 @@ public sealed class WaveformControl : Control
         int centerY = Height / 2;
         // One bar per 25 ms: a 10 s view on an 800-pixel control shows 400 bars, each 2 pixels
         // apart.
-        float barWidth = Width / (float)(viewDuration / 0.025);
+        float barWidth = Width / (float)(viewDuration / AudioAnalysis.StepSeconds);
 
         using var wavePen = new Pen(ForeColor, 1);
         {
