@@ -246,7 +246,7 @@ namespace PhraseLooper
             {
                 return path;
             }
-            // diameter is the corner diameter: twice the radius, capped at the shorter side and at
+            // The corner diameter is twice the radius, capped at the shorter side and at
             // least 1. The 6-pixel track with radius 3 gets fully rounded ends.
             float diameter = Math.Max(1f, Math.Min(radius * 2f, Math.Min(rect.Width, rect.Height)));
             path.AddArc(rect.X, rect.Y, diameter, diameter, 180f, 90f);
